@@ -2,8 +2,9 @@
 // it; neither can be had here. It is compiled into the wrapper's assembly, as the native agent is
 // linked into the real wrapper, and has only the calls that the wrapper makes.
 // A device is attached when the environment variable GPUSB_DEVICE names an existing folder: that
-// folder is the device's disk. Its 16 MiB of flash is held in memory. Every call returns 0, or 4 when
-// the device refuses it, leaving a sense key (5: illegal request, 2: unmounted) for GetLastSenseKey.
+// folder is the device's disk, and another folder is another device. Its 16 MiB of flash is held in
+// memory. Every call returns 0, or 4 when the device refuses it, leaving a sense key (5: illegal
+// request, 2: unmounted) for GetLastSenseKey.
 using System;
 using System.IO;
 using System.Linq;
@@ -21,9 +22,9 @@ public unsafe struct CGPUSBAgent
     const ulong DISK_CAPACITY = 0x4000000;
     const uint DISK_BLOCK_SIZE = 512;
 
-    static readonly byte[] flash = Enumerable.Repeat((byte)0xFF, (int)FLASH_SIZE).ToArray();
+    static byte[] flash;
     static string disk;
-    static bool isMounted = true;
+    static bool isMounted;
     static int senseKey;
     static byte[] reply = new byte[0];
     static FileStream openFile;
@@ -39,7 +40,14 @@ public unsafe struct CGPUSBAgent
         {
             return null;
         }
-        disk = folder;
+        if (folder != disk)
+        {
+            // Another device: its flash erased, its disk mounted.
+            disk = folder;
+            flash = Enumerable.Repeat((byte)0xFF, (int)FLASH_SIZE).ToArray();
+            isMounted = true;
+            senseKey = 0;
+        }
         usbid = (sbyte*)Marshal.StringToHGlobalAnsi(Path.GetFullPath(folder));
         return (CGPUSBAgent*)Marshal.AllocHGlobal(sizeof(CGPUSBAgent));
     }

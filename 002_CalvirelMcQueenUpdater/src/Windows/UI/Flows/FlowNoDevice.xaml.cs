@@ -1,0 +1,12 @@
+using Calvirel.McQueenUpdater.Windows.Common;
+
+namespace Calvirel.McQueenUpdater.Windows.UI.Flows
+{
+    public partial class FlowNoDevice : FlowBase
+    {
+        public FlowNoDevice()
+        {
+            InitializeComponent();
+        }
+    }
+}

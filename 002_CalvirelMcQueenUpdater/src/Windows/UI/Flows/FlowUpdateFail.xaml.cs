@@ -1,0 +1,12 @@
+using Calvirel.McQueenUpdater.Windows.Common;
+
+namespace Calvirel.McQueenUpdater.Windows.UI.Flows
+{
+    public partial class FlowUpdateFail : FlowBase
+    {
+        public FlowUpdateFail()
+        {
+            InitializeComponent();
+        }
+    }
+}
