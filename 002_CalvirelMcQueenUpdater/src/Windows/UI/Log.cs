@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -14,7 +15,7 @@ namespace Calvirel.McQueenUpdater.Windows.UI
     {
         private static Log instance;
 
-        Queue<string> logQueue;
+        ConcurrentQueue<string> logQueue;
 
         string logPath;
 
@@ -29,7 +30,7 @@ namespace Calvirel.McQueenUpdater.Windows.UI
 
         private Log()
         {
-            this.logQueue = new Queue<string>();
+            this.logQueue = new ConcurrentQueue<string>();
             this.logPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "logs").Replace("/", "\\");
             this.wirteLogThread = new Thread(this.writeFile);
             this.wirteLogThread.IsBackground = true;
@@ -60,7 +61,8 @@ namespace Calvirel.McQueenUpdater.Windows.UI
             {
                 while (this.logQueue.Any())
                 {
-                    var log = this.logQueue.Dequeue();
+                    string log;
+                    this.logQueue.TryDequeue(out log);
                     try
                     {
                         if (!Directory.Exists(this.logPath))
