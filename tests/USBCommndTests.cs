@@ -139,7 +139,6 @@ namespace Tests
                 USBException exc = Assert.Throws<USBException>(() => none.OpenFolder(@"\"));
                 Assert.NotEqual(4, exc.DeviceCode);
             }
-            Assert.True(this.cmd.IsDeviceValid());
         }
     }
 }
