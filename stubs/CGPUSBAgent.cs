@@ -18,7 +18,7 @@ public unsafe struct CGPUSBAgent
     const int SENSE_NOT_READY = 2;
     const int SENSE_ILLEGAL_REQUEST = 5;
 
-    internal const uint FLASH_SIZE = 0x1000000;
+    const uint FLASH_SIZE = 0x1000000;
     const ulong DISK_CAPACITY = 0x4000000;
     const uint DISK_BLOCK_SIZE = 512;
 
@@ -100,7 +100,7 @@ public unsafe struct CGPUSBAgent
 
     public int ReadMemory(uint address, byte* buffer, uint length)
     {
-        if ((ulong)address + length > FLASH_SIZE)
+        if (!IsInFlash(address, length))
         {
             return Refuse(SENSE_ILLEGAL_REQUEST);
         }
@@ -113,7 +113,7 @@ public unsafe struct CGPUSBAgent
 
     public int WriteMemory(uint address, byte* data, uint length)
     {
-        if ((ulong)address + length > FLASH_SIZE)
+        if (!IsInFlash(address, length))
         {
             return Refuse(SENSE_ILLEGAL_REQUEST);
         }
@@ -127,7 +127,7 @@ public unsafe struct CGPUSBAgent
     public int EraseMemory(uint address, uint sizeType)
     {
         uint length = sizeType == 0x08 ? 0x1000u : sizeType == 0x40 ? 0x8000u : sizeType == 0x80 ? 0x10000u : 0;
-        if (length == 0 || (ulong)address + length > FLASH_SIZE)
+        if (length == 0 || !IsInFlash(address, length))
         {
             return Refuse(SENSE_ILLEGAL_REQUEST);
         }
@@ -143,6 +143,11 @@ public unsafe struct CGPUSBAgent
         key = senseKey;
         senseKey = 0;
         return CODE_OK;
+    }
+
+    static bool IsInFlash(uint address, uint length)
+    {
+        return (ulong)address + length <= FLASH_SIZE;
     }
 
     static int Refuse(int key)
@@ -264,10 +269,11 @@ public static unsafe class Module1
         {
             return 1;
         }
-        if (agent == null || bin.Length > CGPUSBAgent.FLASH_SIZE)
+        if (agent == null)
         {
             return 1;
         }
+        // WriteMemory refuses a bin that is larger than the flash.
         fixed (byte* p = bin)
         {
             return agent->WriteMemory(0, p, (uint)bin.Length);

@@ -33,7 +33,7 @@ namespace Tests
         /// <summary>
         /// Starts an Updater as FlowUpdate does, with its bin file on the device's folder.
         /// </summary>
-        Updater Start(bool isOnlyUnlock, byte[] bin)
+        void Start(bool isOnlyUnlock, byte[] bin)
         {
             string binFile = Path.Combine(this.device.Folder, "firmware.bin");
             if (bin != null)
@@ -51,7 +51,6 @@ namespace Tests
             updater.Successfully += () => this.succeeded.Set();
             updater.Fail += (exc) => this.failed.Set();
             updater.Start();
-            return updater;
         }
 
         static byte[] Image(string flag, int flagAt, int length)
