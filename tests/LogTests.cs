@@ -1,6 +1,8 @@
 using Calvirel.McQueenUpdater.Windows.UI;
 using System;
 using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 
@@ -64,6 +66,34 @@ namespace Tests
             Assert.DoesNotContain("\0", WaitForLine("ERROR : error-written"));
             Assert.Equal(4 * 1024 * 1024, new FileInfo(this.today + " (2).txt").Length);
             Assert.Equal("older", File.ReadAllText(this.today + " (1).txt"));
+        }
+
+        [Fact]
+        public void LinesFromSeveralThreadsAreAllWritten()
+        {
+            ManualResetEvent go = new ManualResetEvent(false);
+            Thread[] threads = Enumerable.Range(0, 4).Select(t => new Thread(() =>
+            {
+                go.WaitOne();
+                for (int i = 0; i < 5000; i++)
+                {
+                    Log.Info("thread-line");
+                }
+            })).ToArray();
+            foreach (Thread thread in threads)
+            {
+                thread.Start();
+            }
+            go.Set();
+            foreach (Thread thread in threads)
+            {
+                thread.Join();
+            }
+            Log.Info("last-line");
+
+            // A line that meets WaitForLine's read of the day's file goes to the fail file instead.
+            WaitForLine("INFO last-line");
+            Assert.Equal(20000, Directory.GetFiles(this.folder).Sum(file => Regex.Matches(File.ReadAllText(file), "INFO thread-line").Count));
         }
     }
 }
