@@ -152,8 +152,16 @@ namespace Calvirel.McQueenUpdater.Flash
                     // before the device is closed.
                     if (exc.DeviceCode == 4)
                     {
-                        // Trying to clean error.
-                        cmd.GetLastSenseKey();
+                        // Trying to clean error. A failure here is only logged, as Fail has
+                        // already been raised.
+                        try
+                        {
+                            cmd.GetLastSenseKey();
+                        }
+                        catch (Exception ex)
+                        {
+                            Log.Error(ex);
+                        }
                     }
                 }
                 catch (Exception e)
@@ -291,10 +299,13 @@ namespace Calvirel.McQueenUpdater.Flash
                     byte[] toWriteBuff = new byte[READ_WRITE_BLOCK_SIZE];
                     fileStream.Read(toWriteBuff, 0, READ_WRITE_BLOCK_SIZE);
 
-                    this.writeBlock(address, toWriteBuff, READ_WRITE_BLOCK_SIZE);
+                    // With no whole 64 KiB block, the first 4kb is skipped here, as it is written last.
+                    if (address != START_ADDRESS)
+                    {
+                        this.writeBlock(address, toWriteBuff, READ_WRITE_BLOCK_SIZE);
+                        this.updateProgress(fileLen, writeLen += READ_WRITE_BLOCK_SIZE, false);
+                    }
                     address += READ_WRITE_BLOCK_SIZE;
-
-                    this.updateProgress(fileLen, writeLen += READ_WRITE_BLOCK_SIZE, false);
                 }
 
                 // Write the first bytes.
@@ -360,7 +371,7 @@ namespace Calvirel.McQueenUpdater.Flash
                     }
 
                     // Reported with isVerify, so this phase fills 95–100 %.
-                    this.updateProgress(len, i, true);
+                    this.updateProgress(len, i + 1, true);
                 }
             }
         }
