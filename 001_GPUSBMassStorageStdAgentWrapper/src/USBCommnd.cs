@@ -191,8 +191,15 @@ namespace GPUSBMassStorageStdAgentWrapper
             int result;
             sbyte* bfp;
             System.IntPtr p = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(binFilePath);
-            bfp = (sbyte*)p.ToPointer();
-            result = Module1.ff(this.m_pDeviceAgent, bfp);
+            try
+            {
+                bfp = (sbyte*)p.ToPointer();
+                result = Module1.ff(this.m_pDeviceAgent, bfp);
+            }
+            finally
+            {
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(p);
+            }
             return result;
         }
 
