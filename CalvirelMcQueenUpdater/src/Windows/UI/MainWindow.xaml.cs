@@ -27,10 +27,10 @@ namespace Calvirel.McQueenUpdater.Windows.UI
             Application.Current.DispatcherUnhandledException += Current_DispatcherUnhandledException;
             this.Closing += MainWindow_Closing;
 
-            FlowInitialization undateProgramOpen = new FlowInitialization();
+            FlowInitialization flow = new FlowInitialization();
             // Flows chain through their Finished events. Every end flow (no device, fail, success)
             // starts initialization again, so the window loops indefinitely.
-            undateProgramOpen.Start(this.gridMain).Finished += FlowInitialization_Finished;
+            flow.Start(this.gridMain).Finished += FlowInitialization_Finished;
         }
 
         /// <summary>
@@ -118,51 +118,51 @@ namespace Calvirel.McQueenUpdater.Windows.UI
             // Marking the exception as handled keeps the dispatcher running after the log entry is
             // queued.
             e.Handled = true;
-            FlowUpdateFail uc = new FlowUpdateFail();
-            uc.Start(this.gridMain).Finished += FlowUpdateFail_Finished;
+            FlowUpdateFail flow = new FlowUpdateFail();
+            flow.Start(this.gridMain).Finished += FlowUpdateFail_Finished;
         }
 
         private void FlowInitialization_Finished(string result)
         {
-            FlowUpdate undateProgramOpen = new FlowUpdate();
-            undateProgramOpen.Start(this.gridMain).Finished += FlowUpdate_Finished;
+            FlowUpdate flow = new FlowUpdate();
+            flow.Start(this.gridMain).Finished += FlowUpdate_Finished;
         }
 
         private void FlowUpdate_Finished(string result)
         {
             if (result == FlowUpdate.Result_NoDevice)
             {
-                FlowNoDevice undateProgramOpen = new FlowNoDevice();
-                undateProgramOpen.Start(this.gridMain).Finished += FlowNoDevice_Finished;
+                FlowNoDevice flow = new FlowNoDevice();
+                flow.Start(this.gridMain).Finished += FlowNoDevice_Finished;
             }
             else if (result == FlowUpdate.Result_Fail)
             {
-                FlowUpdateFail undateProgramOpen = new FlowUpdateFail();
-                undateProgramOpen.Start(this.gridMain).Finished += FlowUpdateFail_Finished;
+                FlowUpdateFail flow = new FlowUpdateFail();
+                flow.Start(this.gridMain).Finished += FlowUpdateFail_Finished;
             }
             else if (result == FlowUpdate.Result_Success)
             {
-                FlowUpdateSuccess undateProgramOpen = new FlowUpdateSuccess();
-                undateProgramOpen.Start(this.gridMain).Finished += FlowUpdateSuccess_Finished;
+                FlowUpdateSuccess flow = new FlowUpdateSuccess();
+                flow.Start(this.gridMain).Finished += FlowUpdateSuccess_Finished;
             }
         }
 
         private void FlowNoDevice_Finished(string result)
         {
-            FlowInitialization undateProgramOpen = new FlowInitialization();
-            undateProgramOpen.Start(this.gridMain).Finished += FlowInitialization_Finished;
+            FlowInitialization flow = new FlowInitialization();
+            flow.Start(this.gridMain).Finished += FlowInitialization_Finished;
         }
 
         private void FlowUpdateFail_Finished(string result)
         {
-            FlowInitialization undateProgramOpen = new FlowInitialization();
-            undateProgramOpen.Start(this.gridMain).Finished += FlowInitialization_Finished;
+            FlowInitialization flow = new FlowInitialization();
+            flow.Start(this.gridMain).Finished += FlowInitialization_Finished;
         }
 
         private void FlowUpdateSuccess_Finished(string result)
         {
-            FlowInitialization undateProgramOpen = new FlowInitialization();
-            undateProgramOpen.Start(this.gridMain).Finished += FlowInitialization_Finished;
+            FlowInitialization flow = new FlowInitialization();
+            flow.Start(this.gridMain).Finished += FlowInitialization_Finished;
         }
     }
 }
