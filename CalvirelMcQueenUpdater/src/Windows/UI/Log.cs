@@ -24,7 +24,7 @@ namespace Calvirel.McQueenUpdater.Windows.UI
         /// </summary>
         LogLevels logLevel = LogLevels.Verbose;
 
-        Thread wirteLogThread;
+        Thread writeLogThread;
 
         bool isRunning = true;
 
@@ -32,9 +32,9 @@ namespace Calvirel.McQueenUpdater.Windows.UI
         {
             this.logQueue = new ConcurrentQueue<string>();
             this.logPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "logs").Replace("/", "\\");
-            this.wirteLogThread = new Thread(this.writeFile);
-            this.wirteLogThread.IsBackground = true;
-            this.wirteLogThread.Start();
+            this.writeLogThread = new Thread(this.writeFile);
+            this.writeLogThread.IsBackground = true;
+            this.writeLogThread.Start();
         }
 
         /// <summary>
@@ -92,9 +92,9 @@ namespace Calvirel.McQueenUpdater.Windows.UI
                         {
                             var path = this.logPath + "/" + DateTime.UtcNow.ToString("yyyy-MM-dd") + ".logFail.txt";
 
-                            var time2 = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss.fff");
+                            var time = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss.fff");
 
-                            var msg = time2 + " Write Log Fail " + "\r\n" + Log.DumpException(ex) + "\r\n" + log + "\r\n";
+                            var msg = time + " Write Log Fail " + "\r\n" + Log.DumpException(ex) + "\r\n" + log + "\r\n";
 
                             File.AppendAllText(path, msg);
                         }
