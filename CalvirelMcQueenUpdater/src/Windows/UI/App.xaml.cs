@@ -21,7 +21,7 @@ namespace Calvirel.McQueenUpdater.Windows.UI
         public static extern bool ShowWindowAsync(IntPtr hWnd, int cmdShow);
         [DllImport("User32")]
         public static extern bool SetForegroundWindow(IntPtr hWnd);
-        const int SW_SHOWNOMAL = 1;
+        const int SW_SHOWNORMAL = 1;
         const int SW_RESTORE = 9;
 
         private static Mutex _instanceMutex;
@@ -70,7 +70,7 @@ namespace Calvirel.McQueenUpdater.Windows.UI
 
             var languageName = currentLanguage.TwoLetterISOLanguageName;
             var cultureName = currentLanguage.Name;
-            System.String resourceName = null;
+            string resourceName = null;
 
             Log.Debug("Language: " + languageName + ", " + cultureName);
 
@@ -90,13 +90,13 @@ namespace Calvirel.McQueenUpdater.Windows.UI
 
             // 找不到culture名对应的资源，则使用语言名
             // ja
-            if (System.String.IsNullOrEmpty(resourceName))
+            if (string.IsNullOrEmpty(resourceName))
             {
                 resourceName = findLanguagesResourceName(languageName);
             }
 
             // 如果找不到语言名对应的资源，则使用英文
-            if (System.String.IsNullOrEmpty(resourceName))
+            if (string.IsNullOrEmpty(resourceName))
             {
                 // This fallback is already in .xaml form, so the Replace below leaves it
                 // unchanged.
@@ -118,7 +118,7 @@ namespace Calvirel.McQueenUpdater.Windows.UI
         private static string findLanguagesResourceName(string name)
         {
             // 获取整个语言资源清单
-            System.String[] resources = null;
+            string[] resources = null;
             var mainAssembly = Assembly.GetExecutingAssembly();
             var resourceManifestResourceName = mainAssembly.GetName().Name + ".g.resources";
             using (var stream = mainAssembly.GetManifestResourceStream(resourceManifestResourceName))
@@ -126,7 +126,7 @@ namespace Calvirel.McQueenUpdater.Windows.UI
                 using (var reader = new ResourceReader(stream))
                 {
                     resources = reader.Cast<DictionaryEntry>()
-                        .Select(entry => (System.String)entry.Key)
+                        .Select(entry => (string)entry.Key)
                         .ToArray();
                 }
             }
