@@ -11,7 +11,6 @@ namespace GPUSBMassStorageStdAgentWrapper
         unsafe sbyte* m_sDest = null;
 
         public unsafe USBCommnd()
-            : base()
         {
             this.m_pDeviceAgent = null;
         }
@@ -25,7 +24,7 @@ namespace GPUSBMassStorageStdAgentWrapper
         {
             // Both the agent and the id must be set. A new instance leaves the agent null, so it
             // is not valid until both are assigned.
-            return (m_pDeviceAgent != null && m_usbid != null) ? true : false;
+            return m_pDeviceAgent != null && m_usbid != null;
         }
 
         /// <summary>
@@ -75,11 +74,10 @@ namespace GPUSBMassStorageStdAgentWrapper
         /// <param name="folder"></param>
         public void CreateFolder(string folder)
         {
-            Buff buff = null;
             // The command name and its argument are separated by CRLF, and the code WriteCommand
             // returns is handed to ReadCommand.
             uint rcode = this.WriteCommand(0xF388, 0x90, "fsmkdir\r\n" + folder);
-            buff = ReadCommand(0xF377, 0x91, rcode);
+            ReadCommand(0xF377, 0x91, rcode);
         }
 
         /// <summary>
@@ -88,9 +86,8 @@ namespace GPUSBMassStorageStdAgentWrapper
         /// <param name="folder"></param>
         public void RemoveFolder(string folder)
         {
-            Buff buff = null;
             uint rcode = WriteCommand(0xF388, 0x90, "fsrmdir\r\n" + folder);
-            buff = ReadCommand(0xF377, 0x91, rcode);
+            ReadCommand(0xF377, 0x91, rcode);
         }
 
         /// <summary>
@@ -99,9 +96,8 @@ namespace GPUSBMassStorageStdAgentWrapper
         /// <param name="file"></param>
         public void RemoveFile(string file)
         {
-            Buff buff = null;
             uint rcode = WriteCommand(0xF388, 0x90, "fsunlink\r\n" + file);
-            buff = ReadCommand(0xF377, 0x91, rcode);
+            ReadCommand(0xF377, 0x91, rcode);
         }
 
         /// <summary>
@@ -110,9 +106,8 @@ namespace GPUSBMassStorageStdAgentWrapper
         /// <param name="filePath"></param>
         public void FsPlay(string filePath)
         {
-            Buff buff = null;
             uint rcode = WriteCommand(0xF388, 0x90, "fsplay\r\n" + filePath);
-            buff = ReadCommand(0xF377, 0x91, rcode);
+            ReadCommand(0xF377, 0x91, rcode);
         }
 
         /// <summary>
@@ -121,9 +116,8 @@ namespace GPUSBMassStorageStdAgentWrapper
         /// <param name="disk"></param>
         public void FsFormat(string disk)
         {
-            Buff buff = null;
             uint rcode = WriteCommand(0xF388, 0x90, "fsformat\r\n" + disk);
-            buff = ReadCommand(0xF377, 0x91, rcode);
+            ReadCommand(0xF377, 0x91, rcode);
         }
 
         /// <summary>
@@ -132,7 +126,7 @@ namespace GPUSBMassStorageStdAgentWrapper
         public void FsUnmount()
         {
             // No reply is read here, and the command carries no CRLF or argument.
-            uint rcode = WriteCommand(0xF388, 0x90, "fsunmount");
+            WriteCommand(0xF388, 0x90, "fsunmount");
         }
 
         /// <summary>
@@ -140,7 +134,7 @@ namespace GPUSBMassStorageStdAgentWrapper
         /// </summary>
         public void FsMount()
         {
-            uint rcode = WriteCommand(0xF388, 0x90, "fsmount");
+            WriteCommand(0xF388, 0x90, "fsmount");
         }
 
         /// <summary>
@@ -151,14 +145,12 @@ namespace GPUSBMassStorageStdAgentWrapper
         /// <returns></returns>
         public bool IsDiskFull(string disk, int size)
         {
-            bool result;
             ulong remainSize, totalSize;
             this.FsDiskSpace(disk, out totalSize, out remainSize);
             // Full means fewer than size + 10 remain. For example, size 100 counts as full below
             // 110. In the default unchecked context, a size of -11 or less, or one near
             // int.MaxValue, wraps to a huge ulong, so the result is then true.
-            result = (remainSize < (ulong)(size + 10)) ? true : false;
-            return result;
+            return remainSize < (ulong)(size + 10);
         }
 
 
@@ -169,15 +161,12 @@ namespace GPUSBMassStorageStdAgentWrapper
         /// <returns></returns>
         public bool IsFolder(string path)
         {
-            bool result;
             uint size, blocksize, attribute;
             string ctime = null;
             this.FileStat(path, out size, out attribute, out blocksize, out ctime);
 
             // Only bit 0x010 of the attribute decides the result; the other bits are ignored.
-            result = ((attribute & 0x010) > 0) ? true : false;
-
-            return result;
+            return (attribute & 0x010) > 0;
         }
 
         /// <summary>
@@ -188,19 +177,15 @@ namespace GPUSBMassStorageStdAgentWrapper
         /// <returns></returns>
         public unsafe int WriteFlash(string binFilePath, Action<string> callback)
         {
-            int result;
-            sbyte* bfp;
             System.IntPtr p = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(binFilePath);
             try
             {
-                bfp = (sbyte*)p.ToPointer();
-                result = Module1.ff(this.m_pDeviceAgent, bfp);
+                return Module1.ff(this.m_pDeviceAgent, (sbyte*)p.ToPointer());
             }
             finally
             {
                 System.Runtime.InteropServices.Marshal.FreeHGlobal(p);
             }
-            return result;
         }
 
         #endregion
@@ -209,7 +194,7 @@ namespace GPUSBMassStorageStdAgentWrapper
         protected virtual void Dispose(bool disposing)
         {
             // The device is released only on an explicit Dispose; Dispose(false) does nothing.
-            if (disposing == true)
+            if (disposing)
             {
                 this.ReleaseDevice();
             }
@@ -218,7 +203,6 @@ namespace GPUSBMassStorageStdAgentWrapper
         {
             this.Dispose(true);
             GC.SuppressFinalize(this);
-            return;
         }
         #endregion
     }
