@@ -270,7 +270,7 @@ namespace Calvirel.McQueenUpdater.Flash
                     {
                         if (i == 0 && j == 0)
                         {
-                            // Skip the first 4kb int the first 64kb
+                            // Skip the first 4kb in the first 64kb
                             fileStream.Seek(READ_WRITE_BLOCK_SIZE, SeekOrigin.Current);
                         }
                         else
@@ -360,12 +360,12 @@ namespace Calvirel.McQueenUpdater.Flash
                     // For example, block 3 is at 0xA0000 + 3 × 0x1000 = 0xA3000.
                     uint address = (uint)(START_ADDRESS + (READ_WRITE_BLOCK_SIZE * i));
 
-                    byte[] redBytes = cmd.ReadMemory(address).Data;
+                    byte[] readBytes = cmd.ReadMemory(address).Data;
 
                     byte[] contrastBytes = new byte[READ_WRITE_BLOCK_SIZE];
                     fileStream.Read(contrastBytes, 0, READ_WRITE_BLOCK_SIZE);
 
-                    if (!this.isByteArrayEqual(redBytes, contrastBytes))
+                    if (!this.isByteArrayEqual(readBytes, contrastBytes))
                     {
                         throw new USBException("Verify flash memory fail.");
                     }
@@ -505,11 +505,11 @@ namespace Calvirel.McQueenUpdater.Flash
         {
             switch (size)
             {
-                case 0x1000:
+                case READ_WRITE_BLOCK_SIZE:
                     return 0x00000008;
                 case 0x8000:
                     return 0x00000040;
-                case 0x10000:
+                case ERASE_BLOCK_SIZE:
                     return 0x00000080;
                 default:
                     throw new NotSupportedException("Invalid erase size");
